@@ -1,0 +1,306 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Ionic.Zip;
+
+
+namespace MLoaderNF;
+
+class Updater
+{
+    public bool bLoadWebshellRule;
+    public bool bForceUpdate = false;
+    public Error.Status status;
+    public string LatestRuleHash = "";
+    public string LatestBinHash = "";
+    public string LatestLoaderHash = "";
+    public string LocalRuleHash = "";
+    public string LocalBinHash = "";
+    public string LocalLoaderHash = "";
+    public string ImagePath = "";
+    private readonly string OSBucketPath = "https://updates-bucket.example";
+    public string error = "";
+    
+    public Updater()
+    {
+        ImagePath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
+        GetLocalHash();
+        FinishUpdate();
+    }
+    
+    public void FinishUpdate()
+    {
+        string[] files = Directory.GetFiles(ImagePath, "*.old", SearchOption.TopDirectoryOnly);
+        if (files.Length == 0)
+        {
+            return;
+        }
+        Thread.Sleep(1000);
+        foreach (string file in files)
+        {
+            File.Delete(file);
+        }
+    }
+    public void CheckUpdate(string component)
+    {
+        string LocalHash = GetLocalHashByComponentName(component);
+        string LatestHash = GetLatestHashByComponentName(component);
+        switch (component)
+        {
+            case "rules":
+                LatestRuleHash = LatestHash;
+                break;
+            case "mrh":
+                LatestBinHash = LatestHash;
+                break;
+            case "loader35":
+                LatestLoaderHash = LatestHash;
+                break;
+        }
+
+        if (LatestHash.Length  == 0)
+        {
+            status = Error.Status.ERROR_EMPTY_REMOTE_HASH;
+            return;
+        }
+        if (!LocalHash.Equals(LatestHash)) {
+            status = Error.Status.ERROR_NEED_UPDATE;
+        }
+        else
+        {
+            status = Error.Status.ERROR_LATEST;
+        }
+    }
+
+    public string GetLocalHashByComponentName(string component)
+    {
+        GetLocalHash();
+        switch (component)
+        {
+            case "rules":
+                return LocalRuleHash;
+            case "mrh":
+                return LocalBinHash;
+            case "loader35":
+                return LocalLoaderHash;
+            case "loader45":
+                return LocalLoaderHash;
+            default:
+                return "";
+        }
+    }
+    
+    public string GetLatestHashByComponentName(string component)
+    {
+        string latestUri = OSBucketPath + "/" + component + "/";
+        string hash;
+        try
+        {
+            WebClient webClient = new WebClient();
+            hash = webClient.DownloadString(latestUri + "hashtag");
+        }
+        catch (Exception e)
+        {
+            error = e.Message;
+            status = Error.Status.ERROR_NET_FAILURE;
+            return "";
+        }
+
+        if (hash.Length == 0)
+        {
+            status = Error.Status.ERROR_EMPTY_REMOTE_HASH;
+            return "";
+        }
+            
+        status = Error.Status.ERROR_SUCCESS;
+        return hash;
+    }
+
+    public void UpdateComponent(string component)
+    {
+        WebResponse? response;
+        ManualResetEvent manualResetEvent;
+        string latestUri = OSBucketPath + "/" + component + "/";
+        if (ImagePath.Length == 0)
+        {
+            status = Error.Status.ERROR_INVAILD_BASE_DIR;
+            return;
+        }
+        CheckUpdate(component);
+        if (status == Error.Status.ERROR_NEED_UPDATE || bForceUpdate == true)
+        {
+            try
+            {
+                response = null;
+                WebRequest? req = WebRequest.Create(latestUri+"latest.zip");
+                response = req.GetResponse();
+                if (response == null)
+                {
+                    status = Error.Status.ERROR_GET_LATEST_FAILURE;
+                    return;
+                }
+                manualResetEvent = new ManualResetEvent(false);
+                ThreadPool.QueueUserWorkItem(delegate(object obj)
+                {
+                    Stream? responseStream = response.GetResponseStream();
+                    Stream? fileStream = new FileStream(ImagePath + component + ".zip", FileMode.Create);
+                    byte[] bArr = new byte[1024];
+                    int size = responseStream.Read(bArr, 0, bArr.Length);
+                    while (size > 0)
+                    {
+                        fileStream.Write(bArr, 0, size);
+                        size = responseStream.Read(bArr, 0, bArr.Length);
+                    }
+                    responseStream.Close();
+                    fileStream.Close();
+                    manualResetEvent.Set();
+                }, null);
+                manualResetEvent.WaitOne();
+            }
+            catch (Exception e)
+            {
+                status = Error.Status.ERROR_NET_FAILURE;
+                return;
+            }
+            
+            switch (component)
+            {
+                case "mrh":
+                    ReleaseMRH();
+                    break;
+                case "rules":
+                    ReleaseRules();
+                    break;
+                case "loader35":
+                    ReleaseLoader(component);
+                    break;
+                case "loader45":
+                    ReleaseLoader(component);
+                    break;
+            }
+            status = Error.Status.ERROR_SUCCESS;
+        }
+    }
+
+    public void ReleaseRules()
+    {
+        using (var rules = ZipFile.Read(ImagePath+"rules.zip"))
+        {
+            foreach (ZipEntry e in rules)
+            {
+                var entryFileName = e.FileName;
+                string fileFullPath = Path.GetFullPath(Path.Combine(ImagePath + "bin/rules", entryFileName));
+                if (Path.GetFileName(fileFullPath).Length != 0)
+                {
+                    var fileDirName = Path.GetDirectoryName(fileFullPath);
+                    Directory.CreateDirectory(fileDirName);
+                    if (bLoadWebshellRule == false && entryFileName.Contains("webshell")) {
+                        File.Create(fileFullPath);
+                        continue;
+                    }
+                    e.Extract(ImagePath + "bin/rules", ExtractExistingFileAction.OverwriteSilently);
+                }
+            }
+        }
+        File.Delete(ImagePath+"rules.zip");
+        status = Error.Status.ERROR_SUCCESS;
+    }
+
+    public void ReleaseLoader(String dnv)
+    {
+        using (var zip = ZipFile.Read(ImagePath + dnv + ".zip"))
+        {
+            foreach (ZipEntry e in zip)
+            {
+                if (File.Exists(ImagePath+e.FileName))
+                {
+                    File.Move(ImagePath+e.FileName, ImagePath+e.FileName+".old");
+                }
+                var entryFileName = e.FileName;
+                string fileFullPath = Path.GetFullPath(Path.Combine(ImagePath, entryFileName));
+                if (Path.GetFileName(fileFullPath).Length != 0)
+                {
+                    var fileDirName = Path.GetDirectoryName(fileFullPath);
+                    Directory.CreateDirectory(fileDirName);
+                    e.Extract(ImagePath, ExtractExistingFileAction.OverwriteSilently);
+                }
+            }
+        }
+        File.WriteAllText(ImagePath+"hashtag", LatestLoaderHash);
+        File.Delete(ImagePath+ dnv + ".zip");
+        string? temp = Process.GetCurrentProcess().MainModule.FileName;
+        status = Error.Status.ERROR_SUCCESS;
+        Process? process = new Process {StartInfo = {FileName = temp, WorkingDirectory = ImagePath}};
+        process!.Start();
+        Environment.Exit(0);
+
+        status = Error.Status.ERROR_SUCCESS;
+    }
+
+    public void ReleaseMRH()
+    {
+        ReadOptions readOptions = new ReadOptions();
+        readOptions.Encoding = Encoding.GetEncoding("GB2312");
+        using (var bin = ZipFile.Read(ImagePath + "mrh.zip", readOptions))
+        {
+            bin.AlternateEncodingUsage = ZipOption.AsNecessary;
+
+            foreach (ZipEntry e in bin)
+            {
+                var entryFileName = e.FileName;
+                string fileFullPath = Path.GetFullPath(Path.Combine(ImagePath + "bin", entryFileName));
+                if (Path.GetFileName(fileFullPath).Length != 0)
+                {
+                    var fileDirName = Path.GetDirectoryName(fileFullPath);
+                    Directory.CreateDirectory(fileDirName);
+                    e.Extract(ImagePath + "bin", ExtractExistingFileAction.OverwriteSilently);
+                }
+            }
+        }
+
+        File.WriteAllText(ImagePath + "bin/hashtag", LatestBinHash);
+        File.Delete(ImagePath + "mrh.zip");
+    }
+
+    public void GetLocalHash()
+    {
+        if (File.Exists(ImagePath + "bin\\rules\\hashtag"))
+        {
+            using (StreamReader streamReader = File.OpenText(ImagePath + "bin\\rules\\hashtag"))
+            {
+                LocalRuleHash = streamReader.ReadToEnd();
+            }
+        }
+        else
+        {
+            LocalRuleHash = "";
+        }
+
+        if (File.Exists(ImagePath + "bin\\hashtag"))
+        {
+            using (StreamReader streamReader2 = File.OpenText(ImagePath + "bin\\hashtag"))
+            {
+                LocalBinHash = streamReader2.ReadToEnd();
+            }
+        }
+        else
+        {
+            LocalBinHash = "";
+        }
+
+        if (File.Exists(ImagePath + "hashtag"))
+        {
+            using (StreamReader streamReader3 = File.OpenText(ImagePath + "hashtag"))
+            {
+                LocalLoaderHash = streamReader3.ReadToEnd();
+            }
+        }
+        else
+        {
+            LocalLoaderHash = "";
+        }
+    }
+}
