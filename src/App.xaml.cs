@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MLoaderNF
+{
+    public partial class App : Application
+    {
+    }
+}
