@@ -8,7 +8,7 @@ namespace MLoaderNF
         {
             // Must run first; it creates _NavigationFrame from the XAML before use.
             InitializeComponent();
-            _NavigationFrame.Navigate(new SetupConfig());
+            _NavigationFrame.Navigate(new UpdatePage());
 
         }
     }
