@@ -87,6 +87,7 @@ namespace MLoaderNF
             }
 
             UpdateButton.IsEnabled = true;
+            ForceUpdateButton.IsEnabled = true;
             NextPage.IsEnabled = true;
         }
 
@@ -196,10 +197,14 @@ namespace MLoaderNF
                         if (MUpdater.status != Error.Status.ERROR_SUCCESS)
                         {
                             StatusIcon.Dispatcher.BeginInvoke(updateStatus);
+                            break;
                         }
                     }
 
-                    StatusIcon.Dispatcher.BeginInvoke(updateSuccess);
+                    if (MUpdater.status == Error.Status.ERROR_SUCCESS)
+                    {
+                        StatusIcon.Dispatcher.BeginInvoke(updateSuccess);
+                    }
 
                     MUpdater.bForceUpdate = false;
                 }

@@ -21,7 +21,7 @@ class Updater
     public string LocalBinHash = "";
     public string LocalLoaderHash = "";
     public string ImagePath = "";
-    private readonly string OSBucketPath = "https://updates-bucket.example";
+    private readonly string OSBucketPath = Environment.GetEnvironmentVariable("MLOADER_BUCKET") ?? "https://updates-bucket.example";
     public string error = "";
     
     public Updater()
@@ -198,13 +198,14 @@ class Updater
                     var fileDirName = Path.GetDirectoryName(fileFullPath);
                     Directory.CreateDirectory(fileDirName);
                     if (bLoadWebshellRule == false && entryFileName.Contains("webshell")) {
-                        File.Create(fileFullPath);
+                        File.Create(fileFullPath).Close();
                         continue;
                     }
                     e.Extract(ImagePath + "bin/rules", ExtractExistingFileAction.OverwriteSilently);
                 }
             }
         }
+        File.WriteAllText(ImagePath + "bin/rules/hashtag", LatestRuleHash);
         File.Delete(ImagePath+"rules.zip");
         status = Error.Status.ERROR_SUCCESS;
     }
