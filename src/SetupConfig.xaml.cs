@@ -42,6 +42,10 @@ namespace MLoaderNF
         {
             
             InitializeComponent();
+            // Checked here, not in XAML: their handlers set partners that XAML creates later.
+            CheckDeleteFile.IsChecked = true;
+            CheckKillProcess.IsChecked = true;
+            CheckDeleteReg.IsChecked = true;
 
             // These controls get no MakeupConfig hookup in XAML, so the preview is wired to them
             // here.
@@ -391,9 +395,7 @@ namespace MLoaderNF
                 }
             }
             yaml.SetSpecPids(SpecPidArray);
-            // Start at 1 because child 0 is the StackPanel that holds the label and the first text
-            // box, not a TextBox, so casting it would throw. That first box is therefore not read
-            // here.
+            // Start at 1 because child 0 is the label, not a TextBox, so casting it would throw.
             for (int i = 1; i < HKCU_PathTextBoxStackPanel.Children.Count; i++)
             {
                 if (!((TextBox)HKCU_PathTextBoxStackPanel.Children[i]).Text.Equals(""))
@@ -403,7 +405,7 @@ namespace MLoaderNF
                 
             }
             yaml.SetHKCU(HKCUArray);
-            // Same layout as HKCU: child 0 is the label panel, so only added rows are read.
+            // Same layout as HKCU: child 0 is the label.
             for (int i = 1; i < HKLM_PathTextBoxStackPanel.Children.Count; i++)
             {
                 if (!((TextBox)HKLM_PathTextBoxStackPanel.Children[i]).Text.Equals(""))
@@ -539,9 +541,7 @@ namespace MLoaderNF
                 try
                 {
                     writeZip.AddDirectory(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"bin");
-                    // "hh" is the 12-hour clock. A build at 2:05:09 PM is stamped 020509, the same
-                    // as one at 2:05:09 AM.
-                    writeZip.Save(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "MRH_" + DateTime.Now.ToString("yyyy-MM-dd_hhmmss") + ".zip");
+                    writeZip.Save(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "MRH_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + ".zip");
                     // Starting a directory path opens it in Explorer so the new zip is easy to
                     // find.
                     Process.Start(AppDomain.CurrentDomain.SetupInformation.ApplicationBase);
