@@ -196,7 +196,6 @@ namespace MLoaderNF
                         MUpdater.UpdateComponent(i);
                         if (MUpdater.status != Error.Status.ERROR_SUCCESS)
                         {
-                            StatusIcon.Dispatcher.BeginInvoke(updateStatus);
                             break;
                         }
                     }
@@ -204,6 +203,10 @@ namespace MLoaderNF
                     if (MUpdater.status == Error.Status.ERROR_SUCCESS)
                     {
                         StatusIcon.Dispatcher.BeginInvoke(updateSuccess);
+                    }
+                    else
+                    {
+                        StatusIcon.Dispatcher.BeginInvoke(updateStatus);
                     }
 
                     MUpdater.bForceUpdate = false;
