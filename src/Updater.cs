@@ -193,7 +193,8 @@ class Updater
             {
                 var entryFileName = e.FileName;
                 string fileFullPath = Path.GetFullPath(Path.Combine(ImagePath + "bin/rules", entryFileName));
-                if (Path.GetFileName(fileFullPath).Length != 0)
+                // An entry whose name climbs out of bin/rules is skipped.
+                if (Path.GetFileName(fileFullPath).Length != 0 && fileFullPath.StartsWith(Path.GetFullPath(ImagePath + "bin/rules/")))
                 {
                     var fileDirName = Path.GetDirectoryName(fileFullPath);
                     Directory.CreateDirectory(fileDirName);
@@ -216,14 +217,16 @@ class Updater
         {
             foreach (ZipEntry e in zip)
             {
-                if (File.Exists(ImagePath+e.FileName))
-                {
-                    File.Move(ImagePath+e.FileName, ImagePath+e.FileName+".old");
-                }
                 var entryFileName = e.FileName;
                 string fileFullPath = Path.GetFullPath(Path.Combine(ImagePath, entryFileName));
-                if (Path.GetFileName(fileFullPath).Length != 0)
+                // An entry whose name climbs out of the install folder is skipped, and nothing
+                // outside it is renamed.
+                if (Path.GetFileName(fileFullPath).Length != 0 && fileFullPath.StartsWith(Path.GetFullPath(ImagePath)))
                 {
+                    if (File.Exists(ImagePath+e.FileName))
+                    {
+                        File.Move(ImagePath+e.FileName, ImagePath+e.FileName+".old");
+                    }
                     var fileDirName = Path.GetDirectoryName(fileFullPath);
                     Directory.CreateDirectory(fileDirName);
                     e.Extract(ImagePath, ExtractExistingFileAction.OverwriteSilently);
@@ -253,7 +256,8 @@ class Updater
             {
                 var entryFileName = e.FileName;
                 string fileFullPath = Path.GetFullPath(Path.Combine(ImagePath + "bin", entryFileName));
-                if (Path.GetFileName(fileFullPath).Length != 0)
+                // An entry whose name climbs out of bin is skipped.
+                if (Path.GetFileName(fileFullPath).Length != 0 && fileFullPath.StartsWith(Path.GetFullPath(ImagePath + "bin/")))
                 {
                     var fileDirName = Path.GetDirectoryName(fileFullPath);
                     Directory.CreateDirectory(fileDirName);
