@@ -143,22 +143,39 @@ class Updater
                     return;
                 }
                 manualResetEvent = new ManualResetEvent(false);
+                Exception? copyError = null;
                 ThreadPool.QueueUserWorkItem(delegate(object obj)
                 {
-                    Stream? responseStream = response.GetResponseStream();
-                    Stream? fileStream = new FileStream(ImagePath + component + ".zip", FileMode.Create);
-                    byte[] bArr = new byte[1024];
-                    int size = responseStream.Read(bArr, 0, bArr.Length);
-                    while (size > 0)
+                    // A failure here is handed back to this thread's catch, and the event is set
+                    // whatever happens, so the wait below always ends.
+                    try
                     {
-                        fileStream.Write(bArr, 0, size);
-                        size = responseStream.Read(bArr, 0, bArr.Length);
+                        using Stream? responseStream = response.GetResponseStream();
+                        using Stream? fileStream = new FileStream(ImagePath + component + ".zip", FileMode.Create);
+                        byte[] bArr = new byte[1024];
+                        int size = responseStream.Read(bArr, 0, bArr.Length);
+                        while (size > 0)
+                        {
+                            fileStream.Write(bArr, 0, size);
+                            size = responseStream.Read(bArr, 0, bArr.Length);
+                        }
+                        responseStream.Close();
+                        fileStream.Close();
                     }
-                    responseStream.Close();
-                    fileStream.Close();
-                    manualResetEvent.Set();
+                    catch (Exception e)
+                    {
+                        copyError = e;
+                    }
+                    finally
+                    {
+                        manualResetEvent.Set();
+                    }
                 }, null);
                 manualResetEvent.WaitOne();
+                if (copyError != null)
+                {
+                    throw copyError;
+                }
             }
             catch (Exception e)
             {

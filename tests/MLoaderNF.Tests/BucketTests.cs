@@ -112,4 +112,15 @@ public class BucketTests : IClassFixture<BucketFixture>
         Assert.Equal(Error.Status.ERROR_NET_FAILURE, offline.status);
         Assert.Empty(Directory.GetFileSystemEntries(folder));
     }
+
+    [Fact]
+    public void ADiskErrorWhileSavingTheDownloadIsAFailure()
+    {
+        string folder = LocalFileTests.NewImagePath();
+        Directory.CreateDirectory(folder + "mrh.zip");
+        var updater = new Updater { ImagePath = folder };
+        updater.UpdateComponent("mrh");
+        Assert.Equal(Error.Status.ERROR_NET_FAILURE, updater.status);
+        Assert.False(Directory.Exists(folder + "bin"));
+    }
 }
