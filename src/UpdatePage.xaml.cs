@@ -106,6 +106,7 @@ namespace MLoaderNF
                 ThreadPool.QueueUserWorkItem(
                     o =>
                     {
+                        HasUpdate.Clear();
                         foreach (var component in Components)
                         {
                             MUpdater.CheckUpdate(component);
@@ -151,6 +152,10 @@ namespace MLoaderNF
                         foreach (var i in new ArrayList(HasUpdate))
                         {
                             MUpdater.UpdateComponent(i.ToString());
+                            if (MUpdater.status != Error.Status.ERROR_SUCCESS)
+                            {
+                                break;
+                            }
                             HasUpdate.Remove(i);
                         }
 
