@@ -127,9 +127,10 @@ namespace MLoaderNF
             DeleteButton.Content = "-";
             DeleteButton.Click += new RoutedEventHandler(ScanPathDeleteButton_Click);
             DeleteButton.Click += new RoutedEventHandler(MakeupConfig);
-            // Delete buttons go in at the front, while text boxes and folder buttons are appended.
-            // The delete handler uses the same index in all three panels.
-            ScanPathNewLineStackPanel.Children.Insert(0, DeleteButton);
+            // Delete buttons are appended after the add button, which stands beside the first row,
+            // as text boxes and folder buttons are, so the delete handler's index fits all three
+            // panels.
+            ScanPathNewLineStackPanel.Children.Add(DeleteButton);
         }
 
         //创建删除路径对话按钮的事件
@@ -244,7 +245,7 @@ namespace MLoaderNF
             DeleteButton.Content = "-";
             DeleteButton.Click += new RoutedEventHandler(ScanPidDeleteButton_Click);
             DeleteButton.Click += new RoutedEventHandler(MakeupConfig);
-            PidNewLineStackPanel.Children.Insert(0, DeleteButton);
+            PidNewLineStackPanel.Children.Add(DeleteButton);
         }
 
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
@@ -288,10 +289,10 @@ namespace MLoaderNF
             {
                 //添加新的路径条目
                 HKLM_PathTextBoxStackPanel.Children.Add(textBox);
-                // HKLM delete buttons go in at position 1, just after the disabled HKLM header.
-                // Every HKLM button then stays before the HKLM add button, which the delete
+                // HKLM delete buttons go just before the HKLM add button, in the order of their
+                // rows. Every HKLM button then stays before the HKLM add button, which the delete
                 // handler relies on.
-                RegistryNewLineStackPanel.Children.Insert(1, DeleteButton);
+                RegistryNewLineStackPanel.Children.Insert(RegistryNewLineStackPanel.Children.IndexOf((Button)sender), DeleteButton);
             }
             else
             {
@@ -318,18 +319,20 @@ namespace MLoaderNF
                 if (item.Name.Equals("RegistryHKLMAddNewLineButton")) {
                     //移除新建的对应按钮
                     RegistryNewLineStackPanel.Children.Remove((Button)sender);
-                   // Every child before the HKLM add button belongs to HKLM, so an index below
-                   // that position maps straight onto the HKLM text box panel.
+                   // Every child before the HKLM add button belongs to HKLM. The HKLM panel holds
+                   // its label and first box ahead of the added rows, one more than the header
+                   // before the delete buttons, so index + 1 is the row's text box.
                    if (index < HKCU_Label_Index)
                     {
-                        HKLM_PathTextBoxStackPanel.Children.RemoveAt(index);
+                        HKLM_PathTextBoxStackPanel.Children.RemoveAt(index + 1);
                     }
                     else
                     {
-                        // HKCU rows start one past the HKLM add button, which sits at
-                        // HKCU_Label_Index. That offset, plus one, turns a button index into an
-                        // HKCU panel index.
-                        HKCU_PathTextBoxStackPanel.Children.RemoveAt(index - HKCU_Label_Index - 1);
+                        // HKCU delete buttons start two past the HKLM add button, which sits at
+                        // HKCU_Label_Index, after the HKCU header. The HKCU panel holds its label
+                        // and first box ahead of the added rows, so the offset alone turns a
+                        // button index into an HKCU panel index.
+                        HKCU_PathTextBoxStackPanel.Children.RemoveAt(index - HKCU_Label_Index);
                     }
                     // The collection has just been changed, so the loop must stop here before the
                     // enumerator moves on.
