@@ -57,6 +57,7 @@ class Updater
                 LatestBinHash = LatestHash;
                 break;
             case "loader35":
+            case "loader45":
                 LatestLoaderHash = LatestHash;
                 break;
         }

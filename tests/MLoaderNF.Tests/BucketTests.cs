@@ -24,6 +24,8 @@ public class BucketFixture : IDisposable
         Directory.CreateDirectory(content + "rules");
         File.WriteAllText(content + "rules/webshell.yara", "rule webshell { condition: true }");
         File.WriteAllText(content + "rules/base.yara", "rule base { condition: true }");
+        Directory.CreateDirectory(content + "loader45");
+        File.WriteAllText(content + "loader45/MLoaderNF.exe", "loader");
 
         string script = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(script, "stubs/update-bucket/bucket.py")))
@@ -73,6 +75,15 @@ public class BucketTests : IClassFixture<BucketFixture>
         Assert.False(File.Exists(folder + "mrh.zip"));
         updater.CheckUpdate("mrh");
         Assert.Equal(Error.Status.ERROR_LATEST, updater.status);
+    }
+
+    [Fact]
+    public void ChecksLoader45IntoTheLoaderHash()
+    {
+        var updater = new Updater { ImagePath = LocalFileTests.NewImagePath() };
+        updater.CheckUpdate("loader45");
+        Assert.Equal(Error.Status.ERROR_NEED_UPDATE, updater.status);
+        Assert.Equal(new WebClient().DownloadString(fixture.Address + "/loader45/hashtag"), updater.LatestLoaderHash);
     }
 
     [Fact]
