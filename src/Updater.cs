@@ -64,7 +64,11 @@ class Updater
 
         if (LatestHash.Length  == 0)
         {
-            status = Error.Status.ERROR_EMPTY_REMOTE_HASH;
+            // A network failure set by the fetch is kept, so callers can tell it apart.
+            if (status != Error.Status.ERROR_NET_FAILURE)
+            {
+                status = Error.Status.ERROR_EMPTY_REMOTE_HASH;
+            }
             return;
         }
         if (!LocalHash.Equals(LatestHash)) {
