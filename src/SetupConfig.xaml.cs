@@ -500,7 +500,7 @@ namespace MLoaderNF
             KernelModeCheckBox.IsChecked = false;
         }
 
-        private void WriteConfig()
+        private bool WriteConfig()
         {
             object sender = new object();
             RoutedEventArgs e = new RoutedEventArgs();
@@ -517,10 +517,11 @@ namespace MLoaderNF
             }
             catch (Exception ex)
             {
-                // The method returns normally after showing the error, so callers carry on.
+                // After showing the error, false tells the callers not to go on with an old config.
                 System.Windows.Forms.MessageBox.Show("写入配置失败: " + ex.Message);
-                return;
+                return false;
             }
+            return true;
         }
 
         //返回上一页
@@ -532,7 +533,10 @@ namespace MLoaderNF
         //生成可执行压缩包
         private void GenZip_Click(object sender, RoutedEventArgs e)
         {
-            WriteConfig();
+            if (!WriteConfig())
+            {
+                return;
+            }
             //复制license到自身生成压缩包
             File.Delete("bin/license.dat");
             File.Copy("license.dat", "bin/license.dat");
@@ -595,7 +599,10 @@ namespace MLoaderNF
         //生成配置文件并运行
         private void Run_Click(object sender, RoutedEventArgs e)
         {
-            WriteConfig();
+            if (!WriteConfig())
+            {
+                return;
+            }
             // 判断操作系统架构执行不同程序
             string FileName = "";
             // The scanner must match the OS bitness, not the bitness of this process.
