@@ -157,12 +157,12 @@ class Updater
                     {
                         using Stream? responseStream = response.GetResponseStream();
                         using Stream? fileStream = new FileStream(ImagePath + component + ".zip", FileMode.Create);
-                        byte[] bArr = new byte[1024];
-                        int size = responseStream.Read(bArr, 0, bArr.Length);
+                        byte[] buffer = new byte[1024];
+                        int size = responseStream.Read(buffer, 0, buffer.Length);
                         while (size > 0)
                         {
-                            fileStream.Write(bArr, 0, size);
-                            size = responseStream.Read(bArr, 0, bArr.Length);
+                            fileStream.Write(buffer, 0, size);
+                            size = responseStream.Read(buffer, 0, buffer.Length);
                         }
                         responseStream.Close();
                         fileStream.Close();
@@ -233,9 +233,9 @@ class Updater
         status = Error.Status.ERROR_SUCCESS;
     }
 
-    public void ReleaseLoader(String dnv)
+    public void ReleaseLoader(String component)
     {
-        using (var zip = ZipFile.Read(ImagePath + dnv + ".zip"))
+        using (var zip = ZipFile.Read(ImagePath + component + ".zip"))
         {
             foreach (ZipEntry e in zip)
             {
@@ -256,11 +256,10 @@ class Updater
             }
         }
         File.WriteAllText(ImagePath+"hashtag", LatestLoaderHash);
-        File.Delete(ImagePath+ dnv + ".zip");
-        string? temp = Process.GetCurrentProcess().MainModule.FileName;
+        File.Delete(ImagePath+ component + ".zip");
         status = Error.Status.ERROR_SUCCESS;
-        Process? process = new Process {StartInfo = {FileName = temp, WorkingDirectory = ImagePath}};
-        process!.Start();
+        Process process = new Process {StartInfo = {FileName = Process.GetCurrentProcess().MainModule.FileName, WorkingDirectory = ImagePath}};
+        process.Start();
         Environment.Exit(0);
 
         status = Error.Status.ERROR_SUCCESS;
@@ -308,9 +307,9 @@ class Updater
 
         if (File.Exists(ImagePath + "bin\\hashtag"))
         {
-            using (StreamReader streamReader2 = File.OpenText(ImagePath + "bin\\hashtag"))
+            using (StreamReader streamReader = File.OpenText(ImagePath + "bin\\hashtag"))
             {
-                LocalBinHash = streamReader2.ReadToEnd();
+                LocalBinHash = streamReader.ReadToEnd();
             }
         }
         else
@@ -320,9 +319,9 @@ class Updater
 
         if (File.Exists(ImagePath + "hashtag"))
         {
-            using (StreamReader streamReader3 = File.OpenText(ImagePath + "hashtag"))
+            using (StreamReader streamReader = File.OpenText(ImagePath + "hashtag"))
             {
-                LocalLoaderHash = streamReader3.ReadToEnd();
+                LocalLoaderHash = streamReader.ReadToEnd();
             }
         }
         else
