@@ -149,14 +149,14 @@ namespace MLoaderNF
                             UpdateLocalLabels();
                             UpdateButton.IsEnabled = true;
                         };
-                        foreach (var i in new ArrayList(HasUpdate))
+                        foreach (var component in new ArrayList(HasUpdate))
                         {
-                            MUpdater.UpdateComponent(i.ToString());
+                            MUpdater.UpdateComponent(component.ToString());
                             if (MUpdater.status != Error.Status.ERROR_SUCCESS)
                             {
                                 break;
                             }
-                            HasUpdate.Remove(i);
+                            HasUpdate.Remove(component);
                         }
 
                         if (MUpdater.status == Error.Status.ERROR_SUCCESS)
@@ -196,9 +196,9 @@ namespace MLoaderNF
                         UpdateLocalLabels();
                         UpdateButton.IsEnabled = true;
                     };
-                    foreach (var i in Components)
+                    foreach (var component in Components)
                     {
-                        MUpdater.UpdateComponent(i);
+                        MUpdater.UpdateComponent(component);
                         if (MUpdater.status != Error.Status.ERROR_SUCCESS)
                         {
                             break;
