@@ -106,7 +106,7 @@ namespace MLoaderNF
             textBox.Width = 240;
             textBox.Height = 22;
             textBox.Margin = thickness;
-            textBox.TextChanged += new TextChangedEventHandler(MakeupConfig); ;
+            textBox.TextChanged += new TextChangedEventHandler(MakeupConfig);
             //将创建的路径输入框添加到列表中
             ScanPathTextBoxStackPanel.Children.Add(textBox);
 
@@ -174,10 +174,9 @@ namespace MLoaderNF
 
         private void ScanPidTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            ulong check;
             // Each typed chunk must parse as an unsigned number. Letters, signs and separators are
             // rejected before they reach the box.
-            e.Handled = !(ulong.TryParse(e.Text, out check));
+            e.Handled = !(ulong.TryParse(e.Text, out _));
         }
 
         //屏蔽空格键
@@ -202,12 +201,11 @@ namespace MLoaderNF
             // below comes back here with nothing added, so it won't loop.
             if (change[0].AddedLength > 0)
             {
-                String str = textBox.Text;
                 System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex("[^0-9]+");
                 // The whole text is tested, but only the inserted span is removed. Example:
                 // pasting "2a" at offset 1 into "5" gives "52a", and removing 2 chars at offset 1
                 // leaves "5".
-                if (re.IsMatch(str))
+                if (re.IsMatch(textBox.Text))
                 {
                     textBox.Text = textBox.Text.Remove(offset, change[0].AddedLength);
                     textBox.SelectionStart = offset;
@@ -248,14 +246,14 @@ namespace MLoaderNF
             PidNewLineStackPanel.Children.Add(DeleteButton);
         }
 
-        private void CheckBox_Checked(object sender, RoutedEventArgs e)
+        private void ProcessScanCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             ProcessScanStackPanel.IsEnabled = true;
             ProcessKillStackPanel.IsEnabled = true;
             ProcessSizeStackPanel.IsEnabled = true;
         }
 
-        private void CheckBox_Unchecked(object sender, RoutedEventArgs e)
+        private void ProcessScanCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             ProcessScanStackPanel.IsEnabled = false;
             ProcessKillStackPanel.IsEnabled = false;
@@ -313,7 +311,7 @@ namespace MLoaderNF
             int index = RegistryNewLineStackPanel.Children.IndexOf((Button)sender);
             // Ends as the position of the HKLM add button: the number of children seen before it.
             // All children of this panel are Buttons, so the cast in the loop holds.
-            int HKCU_Label_Index = 0;
+            int HKLMAddButtonIndex = 0;
             foreach (Button item in RegistryNewLineStackPanel.Children)
             {
                 if (item.Name.Equals("RegistryHKLMAddNewLineButton")) {
@@ -322,23 +320,23 @@ namespace MLoaderNF
                    // Every child before the HKLM add button belongs to HKLM. The HKLM panel holds
                    // its label and first box ahead of the added rows, one more than the header
                    // before the delete buttons, so index + 1 is the row's text box.
-                   if (index < HKCU_Label_Index)
+                   if (index < HKLMAddButtonIndex)
                     {
                         HKLM_PathTextBoxStackPanel.Children.RemoveAt(index + 1);
                     }
                     else
                     {
                         // HKCU delete buttons start two past the HKLM add button, which sits at
-                        // HKCU_Label_Index, after the HKCU header. The HKCU panel holds its label
+                        // HKLMAddButtonIndex, after the HKCU header. The HKCU panel holds its label
                         // and first box ahead of the added rows, so the offset alone turns a
                         // button index into an HKCU panel index.
-                        HKCU_PathTextBoxStackPanel.Children.RemoveAt(index - HKCU_Label_Index);
+                        HKCU_PathTextBoxStackPanel.Children.RemoveAt(index - HKLMAddButtonIndex);
                     }
                     // The collection has just been changed, so the loop must stop here before the
                     // enumerator moves on.
                     break;
                 }
-                HKCU_Label_Index++;
+                HKLMAddButtonIndex++;
             }
         }
 
@@ -502,14 +500,12 @@ namespace MLoaderNF
 
         private bool WriteConfig()
         {
-            object sender = new object();
-            RoutedEventArgs e = new RoutedEventArgs();
             // Written under bin beside the scanner executables, so it is packed into the zip and
             // found by the started scanner.
             string path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"bin/" + @"config.yml";
             // The config is rebuilt first so the file matches the controls even if no change event
             // has fired since loading.
-            MakeupConfig(sender, e);
+            MakeupConfig(new object(), new RoutedEventArgs());
             // 从config创建yml配置文件
             try
             {
