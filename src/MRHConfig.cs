@@ -62,9 +62,9 @@ class MRHConfig
         MaxFileSizeMB = size;
     }
     
-    public void SetThreads(ulong size)
+    public void SetThreads(ulong threads)
     {
-        Threads = size;
+        Threads = threads;
     }
     
     public void SetMaxProcSize(ulong size)
